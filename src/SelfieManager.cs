@@ -39,6 +39,7 @@ namespace TortaRix.Selfie.Integration
         private bool m_IsSupported = false;
         private bool m_SelfieModeOpen = false;
         private bool m_SelfieModeClosing = false;
+        private bool m_LoadingEffect = false;
         private string m_CustomManifestURL = null;
         private PropertyInfo m_PauseEngineAutomaticallyProperty = null;
         private MethodInfo m_ScreenCaptureMethod = null;
@@ -251,9 +252,10 @@ namespace TortaRix.Selfie.Integration
         //
         private void TortaRixLoadSelfieEffect(string data)
         {
-            // Load requests are dropped while an unload is running. With a non-empty data string,
-            // an empty url means the current effect should be unloaded.
-            if (!m_IsSupported || !m_SelfieModeOpen || (m_CurrentFaceTracker == null) || s_UnloadingEffect)
+            // Load requests are dropped while an unload or another load is running, and while
+            // selfie mode closes. With a non-empty data string, an empty url means the current
+            // effect should be unloaded.
+            if (!m_IsSupported || !m_SelfieModeOpen || m_SelfieModeClosing || (m_CurrentFaceTracker == null) || s_UnloadingEffect || m_LoadingEffect)
             {
                 return;
             }
@@ -332,6 +334,12 @@ namespace TortaRix.Selfie.Integration
         //
         IEnumerator CloseSelfieMode()
         {   
+            // A load under way finishes first, so that its effect is unloaded below.
+            while (m_LoadingEffect)
+            {
+                yield return null;
+            }
+
             // First unload the effect
             UnloadSelfieEffect();
 
@@ -375,9 +383,9 @@ namespace TortaRix.Selfie.Integration
 
             GC.Collect();
           
-            // The open flag stays true until the very end. Load, pause and resume requests
-            // arriving during teardown are therefore rejected only by the unloading flag or the
-            // missing tracker.
+            // The open flag stays true until the very end. Load requests arriving during teardown
+            // are rejected by the closing flag, pause and resume requests only by the unloading
+            // flag or the missing tracker.
             m_SelfieModeOpen = false;
             m_SelfieModeClosing = false;
 
@@ -514,6 +522,9 @@ namespace TortaRix.Selfie.Integration
             }
             else
             {
+                // Set before the first yield, so a second request in the same frame is dropped.
+                m_LoadingEffect = true;
+
                 // Unload current scene if one is loaded
                 yield return new WaitForEndOfFrame();
 
@@ -568,6 +579,7 @@ namespace TortaRix.Selfie.Integration
                         SendSelfieEffectLoadFailed("No Scene Found");
                     }
                 }
+                m_LoadingEffect = false;
             }
         }
 

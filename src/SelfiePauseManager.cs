@@ -464,8 +464,9 @@ namespace TortaRix.Selfie.Integration
 
         private static System.Collections.IEnumerator FadeInAudioListener(float dstVolume, float fadeInTime)
         {
-            // A short delay before the fade keeps the first frames after resume silent.
-            yield return new WaitForSeconds(s_AudioListenerTimeBeforeFade);
+            // A short delay before the fade keeps the first frames after resume silent. It waits on
+            // unscaled time too, as the restored game time scale may be zero.
+            yield return new WaitForSecondsRealtime(s_AudioListenerTimeBeforeFade);
 
             float previousVolume = 0f;
             // The loop advances by unscaled time so the fade still runs when the restored game

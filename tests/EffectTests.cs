@@ -46,6 +46,15 @@ namespace TortaRix.Selfie.Tests
             Assert.Equal(new[] { NoEffect, Closed }, Send("TortaRixCloseSelfieMode"));
             Assert.Equal("Game", SceneManager.GetActiveScene().name);
             Assert.Null(SceneManager.GetSceneByName("Hat").name);
+
+            // Of two requests in one frame only the first loads, and a close in that frame waits
+            // for it and unloads it.
+            Send("TortaRixOpenSelfieMode");
+            m_SelfieManager.SendMessage("TortaRixLoadSelfieEffect", "{\"url\":\"" + hat + "\"}");
+            m_SelfieManager.SendMessage("TortaRixLoadSelfieEffect", "{\"url\":\"" + glasses + "\"}");
+            Assert.Equal(new[] { NoEffect, Loaded(hat), NoEffect, Closed }, Send("TortaRixCloseSelfieMode"));
+            Assert.Equal("Game", SceneManager.GetActiveScene().name);
+            Assert.Null(SceneManager.GetSceneByName("Hat").name);
         }
 
         [Fact]

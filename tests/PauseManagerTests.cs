@@ -73,6 +73,13 @@ namespace TortaRix.Selfie.Tests
             PlayFrames(100);
             Assert.Equal(0.8f, AudioListener.volume);
             Assert.Equal(0, EngineStandIn.coroutineCount);
+
+            // A game that was paused at time scale zero gets its sound back too.
+            Time.timeScale = 0f;
+            SelfiePauseManager.PauseGame(m_SelfieManager);
+            SelfiePauseManager.ResumeGame();
+            PlayFrames(100);
+            Assert.Equal(0.8f, AudioListener.volume);
         }
     }
 }

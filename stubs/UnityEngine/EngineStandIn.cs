@@ -55,6 +55,7 @@ namespace UnityEngine
             Time.s_Time = 0f;
             Time.frameCount = 0;
             Time.unscaledDeltaTime = 0f;
+            Time.realtimeSinceStartup = 0f;
             Time.timeScale = 1f;
             Application.targetFrameRate = -1;
             AudioListener.volume = 1f;
@@ -75,6 +76,7 @@ namespace UnityEngine
             float deltaTime = 1f / ((Application.targetFrameRate > 0) ? Application.targetFrameRate : 60);
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
+            Time.realtimeSinceStartup += deltaTime;
             Time.s_Time += deltaTime * Time.timeScale;
             AsyncOperation.CompletePending();
 

@@ -279,6 +279,22 @@ namespace UnityEngine
         public abstract bool keepWaiting { get; }
     }
 
+    // Waits on unscaled time, as in Unity.
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        private readonly float m_WaitUntil;
+
+        public WaitForSecondsRealtime(float time)
+        {
+            m_WaitUntil = Time.realtimeSinceStartup + time;
+        }
+
+        public override bool keepWaiting
+        {
+            get { return Time.realtimeSinceStartup < m_WaitUntil; }
+        }
+    }
+
     // Scene loads and unloads, and asset clean-ups, finish at the start of the next frame.
     public class AsyncOperation : YieldInstruction
     {

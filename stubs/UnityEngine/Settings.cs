@@ -81,6 +81,7 @@ namespace UnityEngine
 
         public static int frameCount { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
+        public static float realtimeSinceStartup { get; internal set; }
         public static float timeScale { get; set; }
     }
 
