@@ -52,7 +52,6 @@ namespace UnityEngine
             streamingAssetsFolder = Path.GetFullPath("StreamingAssets");
             persistentDataPath = Path.GetFullPath("PersistentData");
 
-            Time.s_Time = 0f;
             Time.frameCount = 0;
             Time.unscaledDeltaTime = 0f;
             Time.realtimeSinceStartup = 0f;
@@ -70,14 +69,13 @@ namespace UnityEngine
 
         // One frame, in Unity's order: scene operations finish, Update on active enabled behaviours,
         // coroutines, OnRenderImage beside enabled cameras, then WaitForEndOfFrame. A frame lasts
-        // 1/targetFrameRate seconds (1/60 when that is 0 or less); game time is scaled by timeScale.
+        // 1/targetFrameRate seconds (1/60 when that is 0 or less).
         public static void PlayFrame()
         {
             float deltaTime = 1f / ((Application.targetFrameRate > 0) ? Application.targetFrameRate : 60);
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.realtimeSinceStartup += deltaTime;
-            Time.s_Time += deltaTime * Time.timeScale;
             AsyncOperation.CompletePending();
 
             foreach (var gameObject in GameObject.s_All.ToArray())

@@ -263,17 +263,6 @@ namespace UnityEngine
     {
     }
 
-    // Waits on scaled game time, as in Unity.
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            m_Seconds = seconds;
-        }
-    }
-
     public abstract class CustomYieldInstruction
     {
         public abstract bool keepWaiting { get; }
@@ -328,7 +317,6 @@ namespace UnityEngine
         internal static readonly List<Coroutine> s_Running = new List<Coroutine>();
         private readonly MonoBehaviour m_Owner;
         private readonly IEnumerator m_Routine;
-        private float m_ResumeTime;
 
         private Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -360,10 +348,6 @@ namespace UnityEngine
 
         private bool IsReady(object current)
         {
-            if (current is WaitForSeconds)
-            {
-                return Time.s_Time >= m_ResumeTime;
-            }
             if (current is CustomYieldInstruction)
             {
                 return !((CustomYieldInstruction)current).keepWaiting;
@@ -389,10 +373,6 @@ namespace UnityEngine
             if (!running)
             {
                 s_Running.Remove(this);
-            }
-            else if (m_Routine.Current is WaitForSeconds)
-            {
-                m_ResumeTime = Time.s_Time + ((WaitForSeconds)m_Routine.Current).m_Seconds;
             }
         }
     }

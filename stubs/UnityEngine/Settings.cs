@@ -77,8 +77,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static float s_Time;
-
         public static int frameCount { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
         public static float realtimeSinceStartup { get; internal set; }
