@@ -122,7 +122,7 @@ namespace TortaRix.Selfie.Integration
 
         private bool IsSocialPausingEnabled()
         {
-            const string socialCoreAssemblyName = "TortaRix.SocialCore";
+            const string socialCoreTypeName = "TortaRix.SocialCore";
             const string pauseEngineAutomaticallyIdentifier = "pauseEngineAutomatically";
 
             if (m_PauseEngineAutomaticallyProperty == null)
@@ -130,7 +130,7 @@ namespace TortaRix.Selfie.Integration
                 Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
                 foreach (var assembly in assemblies)
                 {
-                    Type scType = assembly.GetType(socialCoreAssemblyName);
+                    Type scType = assembly.GetType(socialCoreTypeName);
                     if (scType != null)
                     {
                         m_PauseEngineAutomaticallyProperty = scType.GetProperty(pauseEngineAutomaticallyIdentifier); 
