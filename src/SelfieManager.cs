@@ -262,10 +262,10 @@ namespace TortaRix.Selfie.Integration
 
             if (!string.IsNullOrEmpty(data))
             {
-                var eles = JsonUtility.FromJson<EffectDownload>(data);
-                if (!string.IsNullOrEmpty(eles.url))
+                var effectDownload = JsonUtility.FromJson<EffectDownload>(data);
+                if (!string.IsNullOrEmpty(effectDownload.url))
                 {
-                    StartCoroutine(LoadSelfieEffect(eles.url));
+                    StartCoroutine(LoadSelfieEffect(effectDownload.url));
                 }
                 else
                 {
