@@ -438,7 +438,7 @@ namespace TortaRix.Selfie.Integration
             // Only on iOS and Android does CaptureScreenshot take a bare file name and write it
             // under persistentDataPath. Elsewhere it needs the full path, so the file lands at
             // tmpPath on every platform.
-            bool isPngOnly = (Application.platform != RuntimePlatform.IPhonePlayer) && (Application.platform != RuntimePlatform.Android);
+            bool needsFullPath = (Application.platform != RuntimePlatform.IPhonePlayer) && (Application.platform != RuntimePlatform.Android);
 
 
             if (m_ScreenCaptureMethod == null)
@@ -471,7 +471,7 @@ namespace TortaRix.Selfie.Integration
                 }
             }
 
-            string pathToUse = isPngOnly ? tmpPath : tmpFileName ;
+            string pathToUse = needsFullPath ? tmpPath : tmpFileName ;
             m_ScreenCaptureMethod.Invoke(null, new object[] { pathToUse });
 
             StartCoroutine(TortaRixTakeScreenShotAsync(tmpPath, fileName));
