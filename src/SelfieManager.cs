@@ -493,7 +493,7 @@ namespace TortaRix.Selfie.Integration
 
             if (fileExists)
             {
-                string src ;
+                string screenshotPath ;
                 if (!string.IsNullOrEmpty(fileName))
                 {
                     // File.Move throws if the target already exists, so any old file at the
@@ -503,14 +503,14 @@ namespace TortaRix.Selfie.Integration
                         File.Delete(fileName);
                     }
                     File.Move(tmpFileWithPath, fileName);                
-                    src = fileName;
+                    screenshotPath = fileName;
                 }
                 else
                 {
-                    src = tmpFileWithPath;
+                    screenshotPath = tmpFileWithPath;
                 }
 
-                SendReactMessage("screenShotTaken", new Dictionary<string, string> { { "fileName", src } });
+                SendReactMessage("screenShotTaken", new Dictionary<string, string> { { "fileName", screenshotPath } });
             }
         }
 
