@@ -30,8 +30,6 @@ namespace TortaRix.Selfie.Tests
         public void Dispose()
         {
             SelfiePauseManager.ResumeGame();
-            // Game time runs, so a fade that waits on it ends too.
-            Time.timeScale = 1f;
             while (EngineStandIn.coroutineCount > 0)
             {
                 EngineStandIn.PlayFrame();
