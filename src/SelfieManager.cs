@@ -130,10 +130,10 @@ namespace TortaRix.Selfie.Integration
                 Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
                 foreach (var assembly in assemblies)
                 {
-                    Type scType = assembly.GetType(socialCoreTypeName);
-                    if (scType != null)
+                    Type socialCoreType = assembly.GetType(socialCoreTypeName);
+                    if (socialCoreType != null)
                     {
-                        m_PauseEngineAutomaticallyProperty = scType.GetProperty(pauseEngineAutomaticallyIdentifier); 
+                        m_PauseEngineAutomaticallyProperty = socialCoreType.GetProperty(pauseEngineAutomaticallyIdentifier); 
                         break;
                     }
                 }
