@@ -427,9 +427,8 @@ namespace TortaRix.Selfie.Integration
 
         private void TortaRixTakeScreenShot(string data)
         {
-            var dataObject = JsonUtility.FromJson<ScreenshotRequest>(data);
+            var screenshotRequest = JsonUtility.FromJson<ScreenshotRequest>(data);
 
-            string fileName = dataObject.fileName;
             // Putting the frame count in the name keeps two captures from separate frames from
             // writing to the same temporary file.
             string tmpFileName = "selfie-screenshot-" + Time.frameCount + ".png";
@@ -474,7 +473,7 @@ namespace TortaRix.Selfie.Integration
             string pathToUse = needsFullPath ? tmpPath : tmpFileName ;
             m_ScreenCaptureMethod.Invoke(null, new object[] { pathToUse });
 
-            StartCoroutine(TortaRixTakeScreenShotAsync(tmpPath, fileName));
+            StartCoroutine(TortaRixTakeScreenShotAsync(tmpPath, screenshotRequest.fileName));
         }
 
         private IEnumerator TortaRixTakeScreenShotAsync(string tmpFileWithPath, string fileName)
