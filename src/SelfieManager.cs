@@ -127,8 +127,7 @@ namespace TortaRix.Selfie.Integration
 
             if (m_PauseEngineAutomaticallyProperty == null)
             {
-                Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
-                foreach (var assembly in assemblies)
+                foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
                 {
                     Type socialCoreType = assembly.GetType(socialCoreTypeName);
                     if (socialCoreType != null)
